@@ -80,10 +80,10 @@ namespace ChiporiFriends
             //
             // Hooks Language.LoadStrings so the skin name tokens get their display names.
             //
-            var logMethodInfo = typeof(Language).GetMethod("LoadStrings");
+            var loadStringsMethodInfo = typeof(Language).GetMethod("LoadStrings");
             // HookEndpointManager.Add sets a detour on the method, and the handler receives the
             // original as orig.
-            HookEndpointManager.Add(logMethodInfo, (Action<Action<Language>, Language>)LanguageLoadStrings);
+            HookEndpointManager.Add(loadStringsMethodInfo, (Action<Action<Language>, Language>)LanguageLoadStrings);
 
             //
             // Calling the method to replace shaders. So money, so easy.
