@@ -305,8 +305,7 @@ namespace ChiporiFriends
                 var gameObject = modelLocator.modelTransform.gameObject;
 
                 var modelSkinController = gameObject.GetComponent<ModelSkinController>();
-                // This uses the same renderer indexes as Typie, and it relies on the Typie skin
-                // having been added before it.
+                // This uses the same renderer indexes as Typie.
                 var renderers = gameObject.GetComponentsInChildren<Renderer>(true);
 
                 var skin = ScriptableObject.CreateInstance<SkinDef>();
